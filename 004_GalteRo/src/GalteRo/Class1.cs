@@ -1,0 +1,6 @@
+namespace GalteRo
+{
+    public class Class1
+    {
+    }
+}

@@ -1,0 +1,8 @@
+using Evvalix;
+
+namespace MitaDor
+{
+    public class TransfFTP1
+    {
+    }
+}
