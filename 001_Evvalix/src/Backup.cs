@@ -21,7 +21,7 @@ namespace Evvalix
 
         public static bool DoBackup(string PastaDestino)
         {
-            string destino = PastaDestino + @"\BKP" + DateTime.Now.ToString("yyyyMMddHHmm") + ".sqlite";
+            string destino = System.IO.Path.Combine(PastaDestino, "BKP" + DateTime.Now.ToString("yyyyMMddHHmm") + ".sqlite");
             _ultimoBackup = DateTime.Now;
             _ultimoDestino = destino;
             _ultimoSucesso = false;

@@ -715,7 +715,7 @@ namespace Evvalix
                                     _whereConsulta += "(" + mdcam.Nome + "='#CONSULTA#') OR ";
                                     break;
                                 case MDCampoConsulta.Contem:
-                                    _whereConsulta += "(" + mdcam.Nome + " LIKE '%#CONSULTA#') OR ";
+                                    _whereConsulta += "(" + mdcam.Nome + " LIKE '%#CONSULTA#%') OR ";
                                     break;
                             }
                         }

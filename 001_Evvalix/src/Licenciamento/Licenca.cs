@@ -99,7 +99,7 @@ namespace Evvalix.Licenciamento
         {
             try
             {
-                string s = l.Serialize();
+                string s = Convert.ToBase64String(Encoding.ASCII.GetBytes(l.Serialize()));
                 using (FileStream f = File.Create(nomeArquivo))
                 {
                     f.Write(Encoding.ASCII.GetBytes(s), 0, Encoding.ASCII.GetByteCount(s));
@@ -184,6 +184,12 @@ namespace Evvalix.Licenciamento
                 msg = "Hash de hardware é inválido";
                 return false;
             }
+            l.Sistema = cliente;
+            l.Restricoes = rest;
+            l.Cliente = sistema;
+            l.Documento = documento;
+            l.DataLimite = dataLimite;
+            l.HashHardware = hashHardware;
             msg = "";
             return true;
         }
