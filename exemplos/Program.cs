@@ -1,0 +1,30 @@
+using System;
+
+namespace Exemplos
+{
+    /// <summary>
+    /// Exemplo curto de cada biblioteca: Exemplos.exe [evvalix|telemetria|...]
+    /// </summary>
+    static class Program
+    {
+        [STAThread]
+        static int Main(string[] args)
+        {
+            Console.OutputEncoding = System.Text.Encoding.UTF8;
+            string parte = args.Length > 0 ? args[0].ToLowerInvariant() : "evvalix";
+            switch (parte)
+            {
+                case "evvalix":
+                    ExemploEvvalix.Executar();
+                    break;
+                case "telemetria":
+                    ExemploTelemetria.Executar();
+                    break;
+                default:
+                    Console.WriteLine("Exemplos: evvalix | telemetria");
+                    return 1;
+            }
+            return 0;
+        }
+    }
+}
