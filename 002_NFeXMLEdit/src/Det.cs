@@ -67,7 +67,9 @@ namespace NFeXMLEdit
         public void setElm(string nome, decimal valor)
         {
             if (Inicializando || (prod == null)) return;
-            var el = prod.Element(xn + nome);
+            string grupo = nome.EndsWith("COFINS") ? "COFINS" : nome.EndsWith("PIS") ? "PIS" : (nome.Contains("ICMS") || nome.StartsWith("vBC")) ? "ICMS" : null;
+            var pai = (grupo == null) ? prod : det.Element(xn + "imposto")?.Element(xn + grupo)?.Elements().FirstOrDefault();
+            var el = pai?.Element(xn + nome.Split('_')[0]);
             if (el != null)
                 el.SetValue(valor.ToInvariantString());
         }
@@ -133,7 +135,7 @@ namespace NFeXMLEdit
         public decimal pICMSST { get { return _pICMSST; } set { _pICMSST = value; setElm("pICMSST", value); } }
 
         private decimal _vICMSST;
-        public decimal vICMSST { get { return _vICMSST; } set { _vICMSST = value; setElm("vICMSSST", value); } }
+        public decimal vICMSST { get { return _vICMSST; } set { _vICMSST = value; setElm("vICMSST", value); } }
 
         private decimal _vBC_PIS;
         public decimal vBC_PIS { get { return _vBC_PIS; } set { _vBC_PIS = value; setElm("vBC_PIS", value); } }
