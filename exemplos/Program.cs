@@ -20,8 +20,11 @@ namespace Exemplos
                 case "telemetria":
                     ExemploTelemetria.Executar();
                     break;
+                case "mitador":
+                    ExemploMitaDor.Executar();
+                    break;
                 default:
-                    Console.WriteLine("Exemplos: evvalix | telemetria");
+                    Console.WriteLine("Exemplos: evvalix | telemetria | mitador");
                     return 1;
             }
             return 0;

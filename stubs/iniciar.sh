@@ -6,7 +6,7 @@ AQUI="$(cd "$(dirname "$0")" && pwd)"
 LOGS=/tmp/stubs-logs
 mkdir -p "$LOGS"
 
-for nome in telemetria.example; do
+for nome in telemetria.example backup-server.example; do
   grep -qE "^127\.0\.0\.1[[:space:]]+$nome\$" /etc/hosts || echo "127.0.0.1 $nome" >> /etc/hosts
 done
 
@@ -23,4 +23,31 @@ if ! (exec 3<>/dev/tcp/127.0.0.1/80) 2>/dev/null; then
   nohup /usr/bin/python3 "$AQUI/servidor/servidor_http.py" 80 > "$LOGS/http.log" 2>&1 &
 fi
 espera 127.0.0.1 80 "HTTP (telemetria)"
+# SSH/SFTP (OpenSSH com a configuração de stubs/ssh): usuário backupuser, dono de /Backup/MiviTorUploads
+id backupuser >/dev/null 2>&1 || useradd -m -s /bin/bash backupuser
+echo 'backupuser:<PASSWORD>' | chpasswd
+mkdir -p /Backup/MiviTorUploads
+chown -R backupuser /Backup/MiviTorUploads
+ssh-keygen -A >/dev/null
+mkdir -p /run/sshd
+if ! (exec 3<>/dev/tcp/127.0.0.1/2221) 2>/dev/null; then
+  /usr/sbin/sshd -f "$AQUI/ssh/sshd_config" -E "$LOGS/sshd.log"
+fi
+espera 127.0.0.1 2221 "SSH"
+
+# FTPS em localhost:21 (certificado para localhost, aceito pelo Mono)
+CERT=/etc/stubs-ftps.pem
+if [ ! -f "$CERT" ]; then
+  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=localhost" -addext "subjectAltName=DNS:localhost" \
+    -keyout /tmp/stubs-ftps.key -out /usr/local/share/ca-certificates/stubs-ftps.crt 2>/dev/null
+  cat /usr/local/share/ca-certificates/stubs-ftps.crt /tmp/stubs-ftps.key > "$CERT"
+  rm -f /tmp/stubs-ftps.key
+  update-ca-certificates >/dev/null 2>&1
+  cert-sync /etc/ssl/certs/ca-certificates.crt >/dev/null 2>&1
+fi
+mkdir -p /srv/stubs/ftps/clientes
+if ! (exec 3<>/dev/tcp/127.0.0.1/21) 2>/dev/null; then
+  nohup /usr/bin/python3 "$AQUI/servidor/servidor_ftp.py" 127.0.0.1 21 mitador ftps-stub /srv/stubs/ftps "$CERT" > "$LOGS/ftps.log" 2>&1 &
+fi
+espera 127.0.0.1 21 "FTPS"
 echo "stubs prontos"
