@@ -10,7 +10,7 @@ namespace Exemplos
         [STAThread]
         static int Main(string[] args)
         {
-            Console.OutputEncoding = System.Text.Encoding.UTF8;
+            Console.OutputEncoding = new System.Text.UTF8Encoding(false);
             string parte = args.Length > 0 ? args[0].ToLowerInvariant() : "evvalix";
             switch (parte)
             {
@@ -20,11 +20,14 @@ namespace Exemplos
                 case "telemetria":
                     ExemploTelemetria.Executar();
                     break;
+                case "miviro":
+                    ExemploMiviRo.Executar();
+                    break;
                 case "mitador":
                     ExemploMitaDor.Executar();
                     break;
                 default:
-                    Console.WriteLine("Exemplos: evvalix | telemetria | mitador");
+                    Console.WriteLine("Exemplos: evvalix | telemetria | miviro | mitador");
                     return 1;
             }
             return 0;

@@ -6,7 +6,7 @@ AQUI="$(cd "$(dirname "$0")" && pwd)"
 LOGS=/tmp/stubs-logs
 mkdir -p "$LOGS"
 
-for nome in telemetria.example backup-server.example; do
+for nome in telemetria.example api.servico-dados.example backup-server.example; do
   grep -qE "^127\.0\.0\.1[[:space:]]+$nome\$" /etc/hosts || echo "127.0.0.1 $nome" >> /etc/hosts
 done
 
@@ -22,7 +22,13 @@ espera() { # espera HOST PORTA NOME
 if ! (exec 3<>/dev/tcp/127.0.0.1/80) 2>/dev/null; then
   nohup /usr/bin/python3 "$AQUI/servidor/servidor_http.py" 80 > "$LOGS/http.log" 2>&1 &
 fi
-espera 127.0.0.1 80 "HTTP (telemetria)"
+espera 127.0.0.1 80 "HTTP (telemetria, serviço de dados)"
+
+# NTP (UDP 127.0.0.1:123)
+if ! pgrep -f "servidor/servidor_ntp.py" >/dev/null; then
+  nohup /usr/bin/python3 "$AQUI/servidor/servidor_ntp.py" > "$LOGS/ntp.log" 2>&1 &
+  sleep 0.5
+fi
 # SSH/SFTP (OpenSSH com a configuração de stubs/ssh): usuário backupuser, dono de /Backup/MiviTorUploads
 id backupuser >/dev/null 2>&1 || useradd -m -s /bin/bash backupuser
 echo 'backupuser:<PASSWORD>' | chpasswd

@@ -11,6 +11,7 @@ namespace MiviRo
     public class Time_DBClass
     {
         protected static SQLiteConnection _conn;
+        private static readonly System.Collections.Generic.Dictionary<string, SQLiteConnection> conexoes = new System.Collections.Generic.Dictionary<string, SQLiteConnection>();
         public static string UltimoErro { get; protected set; } = "";
 
         
@@ -20,6 +21,7 @@ namespace MiviRo
         protected static bool InitDB(string tipoDB, string SQLinit)
         {
             UltimoErro = "";
+            conexoes.TryGetValue(tipoDB, out _conn); // cada tipoDB (CEP, IBPT) tem seu próprio arquivo e conexão
             if (_conn != null)
                 return true;
 
@@ -49,7 +51,7 @@ namespace MiviRo
             if (erro) return false;
 
             if (_conn == null)
-                _conn = new SQLiteConnection("Data Source=" + DBFile + "; Version=3; BinaryGUID=False;");
+                conexoes[tipoDB] = _conn = new SQLiteConnection("Data Source=" + DBFile + "; Version=3; BinaryGUID=False;");
             if (_conn.State != ConnectionState.Closed && _conn.State != ConnectionState.Broken) return true;
 
             try

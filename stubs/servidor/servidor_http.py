@@ -7,9 +7,15 @@ messages in memory, keyed by IdLocal:
   GET  /view?cs&sistema=&topico=&identidade=&today -> one JSON object, or a compact array
   GET  /query/sistema, /query/topico -> counts per system / topic
   GET  /teste/guid       -> a new GUID as text
+api.servico-dados.example: the data service of MiviRo's TimeCEP and TimeIBPT, answering from
+the files in dados/ (a few real-looking CEPs and NCMs):
+  GET /cep/{cep}?texto       -> logradouro|complemento|bairro|cidade|estado|ibge
+  GET /ibpt/{UF}/{ncm}?texto -> ncm|uf|descricao|nacional|estadual|importados|validade|versao|1|chave
 Anything else answers 404. Listens on 127.0.0.1:80 (the host names are mapped there in /etc/hosts).
 """
 import json
+import os
+import re
 import sys
 import threading
 import uuid
@@ -63,7 +69,29 @@ def telemetria(metodo, caminho, consulta, corpo):
     return 404, ""
 
 
-SERVICOS = {"telemetria.example": telemetria}
+DADOS = os.path.join(os.path.dirname(os.path.abspath(__file__)), "dados")
+
+
+def linhas(nome):
+    with open(os.path.join(DADOS, nome), encoding="utf-8") as f:
+        return [l.rstrip("\n").split("|") for l in f if l.strip() and not l.startswith("#")]
+
+
+def servico_dados(metodo, caminho, consulta, corpo):
+    partes = caminho.strip().strip("/").split("/")
+    if metodo == "GET" and len(partes) == 2 and partes[0] == "cep":
+        digitos = re.sub(r"\D", "", partes[1])
+        for campos in linhas("cep.txt"):
+            if campos[0] == digitos:
+                return 200, "|".join(campos[1:])
+    if metodo == "GET" and len(partes) == 3 and partes[0] == "ibpt":
+        for campos in linhas("ibpt.txt"):
+            if campos[1] == partes[1].upper() and campos[0] == partes[2]:
+                return 200, "|".join(campos)
+    return 404, ""
+
+
+SERVICOS = {"telemetria.example": telemetria, "api.servico-dados.example": servico_dados}
 
 
 class Tratador(BaseHTTPRequestHandler):
