@@ -23,11 +23,14 @@ namespace Exemplos
                 case "miviro":
                     ExemploMiviRo.Executar();
                     break;
+                case "galtero":
+                    ExemploGalteRo.Executar();
+                    break;
                 case "mitador":
                     ExemploMitaDor.Executar();
                     break;
                 default:
-                    Console.WriteLine("Exemplos: evvalix | telemetria | miviro | mitador");
+                    Console.WriteLine("Exemplos: evvalix | telemetria | miviro | galtero | mitador");
                     return 1;
             }
             return 0;

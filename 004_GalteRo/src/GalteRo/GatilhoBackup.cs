@@ -54,6 +54,7 @@ namespace GalteRo
                 HoraInicio = this.HoraInicio,
                 PastaDestino = this.PastaDestino,
                 EnviarRalneTor = this.EnviarRalneTor,
+                EnviarFTP = this.EnviarFTP,
                 UltimaExecucao = this.UltimaExecucao,
                 Base = this.Base,
                 _extNeg = this._extNeg,
