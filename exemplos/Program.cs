@@ -26,11 +26,14 @@ namespace Exemplos
                 case "galtero":
                     ExemploGalteRo.Executar();
                     break;
+                case "uploader":
+                    ExemploUploader.Executar();
+                    break;
                 case "mitador":
                     ExemploMitaDor.Executar();
                     break;
                 default:
-                    Console.WriteLine("Exemplos: evvalix | telemetria | miviro | galtero | mitador");
+                    Console.WriteLine("Exemplos: evvalix | telemetria | miviro | galtero | uploader | mitador");
                     return 1;
             }
             return 0;

@@ -6,7 +6,7 @@ AQUI="$(cd "$(dirname "$0")" && pwd)"
 LOGS=/tmp/stubs-logs
 mkdir -p "$LOGS"
 
-for nome in telemetria.example api.servico-dados.example backup-server.example; do
+for nome in telemetria.example api.servico-dados.example backup-server.example ralnetor.example; do
   grep -qE "^127\.0\.0\.1[[:space:]]+$nome\$" /etc/hosts || echo "127.0.0.1 $nome" >> /etc/hosts
 done
 
@@ -34,6 +34,12 @@ id backupuser >/dev/null 2>&1 || useradd -m -s /bin/bash backupuser
 echo 'backupuser:<PASSWORD>' | chpasswd
 mkdir -p /Backup/MiviTorUploads
 chown -R backupuser /Backup/MiviTorUploads
+# usuário Backups do ralnetor.example: a pasta Backup/MiviTorUploads e o link uploads para ela
+id Backups >/dev/null 2>&1 || useradd --badname -m -s /bin/bash Backups 2>/dev/null || useradd -m -s /bin/bash Backups
+echo 'Backups:YOUR_PASSWORD' | chpasswd
+mkdir -p ~Backups/Backup/MiviTorUploads
+[ -L ~Backups/uploads ] || ln -s Backup/MiviTorUploads ~Backups/uploads
+chown -R Backups ~Backups/Backup
 ssh-keygen -A >/dev/null
 mkdir -p /run/sshd
 if ! (exec 3<>/dev/tcp/127.0.0.1/2221) 2>/dev/null; then
@@ -56,4 +62,10 @@ if ! (exec 3<>/dev/tcp/127.0.0.1/21) 2>/dev/null; then
   nohup /usr/bin/python3 "$AQUI/servidor/servidor_ftp.py" 127.0.0.1 21 mitador ftps-stub /srv/stubs/ftps "$CERT" > "$LOGS/ftps.log" 2>&1 &
 fi
 espera 127.0.0.1 21 "FTPS"
+# FTP simples do MiviTor_Uploader em 127.0.0.2:2225
+mkdir -p /srv/stubs/ftp/clientes
+if ! (exec 3<>/dev/tcp/127.0.0.2/2225) 2>/dev/null; then
+  nohup /usr/bin/python3 "$AQUI/servidor/servidor_ftp.py" 127.0.0.2 2225 uploader ftp-stub /srv/stubs/ftp > "$LOGS/ftp.log" 2>&1 &
+fi
+espera 127.0.0.2 2225 "FTP"
 echo "stubs prontos"

@@ -13,7 +13,7 @@ using Xunit;
 
 namespace Testes.GalteRo
 {
-    public class GalteRoTestes
+    public partial class GalteRoTestes
     {
         /// <summary>mivitor.xml gravado uma vez, antes do primeiro Config.Instancia() do processo.</summary>
         static GalteRoTestes()

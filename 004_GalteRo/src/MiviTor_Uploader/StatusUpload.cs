@@ -1,0 +1,4 @@
+namespace MiviTor_Uploader
+{
+    public enum StatusUpload { Conectando, Conectado, Mensagem, Erro, Enviando, Enviado, Desconectado }
+}
