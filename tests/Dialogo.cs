@@ -47,6 +47,19 @@ namespace Testes
             return Clicar(f, DialogResult.OK, "OK");
         }
 
+        /// <summary>true se uma janela do tipo T esteve aberta enquanto a ação rodava.</summary>
+        public static bool Viu<T>(Action acao) where T : Form
+        {
+            bool viu = false;
+            using (var t = new Timer { Interval = 1 })
+            {
+                t.Tick += (s, e) => viu |= Application.OpenForms.OfType<T>().Any();
+                t.Start();
+                acao();
+            }
+            return viu;
+        }
+
         public static bool OK(Form f) => Clicar(f, DialogResult.OK, "OK", "Yes", "Sim");
     }
 }

@@ -105,7 +105,7 @@ namespace Testes.Evvalix
             DB.ExecData("INSERT INTO ARQUIVO (DATCRI) VALUES ('2024-01-01 10:00:00'),('2024-02-20 10:00:00'),('2024-03-02 10:00:00')");
             string pasta = Path.Combine(Ambiente.Nova("bkp"), "destino");
 
-            Assert.True(BackupDB.DoBackup(pasta), BackupDB.UltimoErro);
+            Assert.True(Dialogo.Viu<WWindow>(() => Assert.True(BackupDB.DoBackup(pasta), BackupDB.UltimoErro)));
 
             Assert.True(BackupDB.UltimoSucesso);
             Assert.True(File.Exists(BackupDB.UltimoDestino));

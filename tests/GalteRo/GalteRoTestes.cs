@@ -161,7 +161,7 @@ namespace Testes.GalteRo
         public void G5_Telemetria_registra_backup()
         {
             string serie = "S" + Guid.NewGuid().ToString("N").Substring(0, 6);
-            Assert.True(Telemetria.RegistraBackup(serie, "Loja", true, "ok", "/bkp/" + serie + ".7z", true, true));
+            Assert.True(Dialogo.Viu<global::Evvalix.WWindow>(() => Assert.True(Telemetria.RegistraBackup(serie, "Loja", true, "ok", "/bkp/" + serie + ".7z", true, true))));
             Assert.True(Telemetria.RegistraBackup(serie, "Loja", false, "falhou", "/bkp/" + serie + "_2.7z", false, false));
 
             var lista = new List<Mensagem>();

@@ -10,6 +10,21 @@ using Xunit;
 
 namespace Testes.MitaDor
 {
+    /// <summary>Só observa se a janela do TransfFTP apareceu (o construtor faz todo o envio).</summary>
+    class TransfFTPObservada : TransfFTP
+    {
+        public bool Mostrada;
+
+        public TransfFTPObservada(string arquivo, string host, string usuario, string senha, string pasta, string cliente)
+            : base(arquivo, host, usuario, senha, pasta, cliente) { }
+
+        protected override void OnVisibleChanged(EventArgs e)
+        {
+            Mostrada |= Visible;
+            base.OnVisibleChanged(e);
+        }
+    }
+
     public class MitaDorTestes
     {
         /// <summary>MD5 da chave pública do servidor SSH, como bytes decimais separados por vírgula.</summary>
@@ -72,8 +87,8 @@ namespace Testes.MitaDor
         public void M3_TransfFTP_envia_por_FTPS()
         {
             string arquivo = Arquivo(new string('z', 10000));
-            using (var f = new TransfFTP(arquivo, "localhost", "mitador", "ftps-stub", "clientes", "cliente1"))
-                Assert.True(f.IsDisposed || !f.Visible);
+            using (var f = new TransfFTPObservada(arquivo, "localhost", "mitador", "ftps-stub", "clientes", "cliente1"))
+                Assert.True(f.Mostrada);
             string remoto = Path.Combine("/srv/stubs/ftps/clientes", Path.GetFileName(arquivo));
             Assert.Equal(10000, new FileInfo(remoto).Length);
             Assert.Contains("Upload finalizado com sucesso!, arquivo remoto: ftp://localhost/clientes/" + Path.GetFileName(arquivo), Log());
@@ -82,13 +97,11 @@ namespace Testes.MitaDor
         [Fact]
         public void M3_TransfFTP_erros()
         {
-            bool mostrou = false;
             string faltando = Path.Combine(Ambiente.Pasta, "nao_existe.zip");
-            using (var f = new TransfFTP(faltando, "localhost", "mitador", "ftps-stub", "clientes", "c"))
+            using (var f = new TransfFTPObservada(faltando, "localhost", "mitador", "ftps-stub", "clientes", "c"))
             {
-                f.Shown += (s, e) => mostrou = true;
                 Assert.False(f.EnviarArquivo());
-                Assert.False(mostrou || f.Visible);
+                Assert.False(f.Mostrada);
             }
             Assert.Contains("Arquivo para upload não encontrado. arquivo " + faltando, Log());
 
