@@ -55,6 +55,7 @@ namespace Testes
             {
                 t.Tick += (s, e) => viu |= Application.OpenForms.OfType<T>().Any();
                 t.Start();
+                System.Threading.Thread.Sleep(50); // o Tick já está vencido no primeiro DoEvents da janela
                 acao();
             }
             return viu;
