@@ -12,6 +12,7 @@ namespace Evvalix
     {
         static readonly object _trava = new object();
         static readonly Dictionary<string, string> _extensoes = new Dictionary<string, string>();
+        static readonly string _programa = Assembly.GetEntryAssembly()?.GetName().Name ?? "Evvalix";
 
         /// <summary>
         /// Os registros do tipo informado vão para o arquivo de log com a extensão informada
@@ -28,18 +29,17 @@ namespace Evvalix
         public static string Arquivo(string tipo = "")
         {
             lock (_trava)
-                return Path.Combine(Base.AppPath, (Assembly.GetEntryAssembly()?.GetName().Name ?? "Evvalix") + "." +
+                return Path.Combine(Base.AppPath, _programa + "." +
                     (_extensoes.TryGetValue(tipo ?? "", out string ext) ? ext : "log"));
         }
 
         public static void Add(string mensagem, string tipo = "")
         {
-            string arquivo = Arquivo(tipo);
             lock (_trava)
             {
                 try
                 {
-                    File.AppendAllText(arquivo, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " [" + tipo + "] " + mensagem + Environment.NewLine);
+                    File.AppendAllText(Arquivo(tipo), DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " [" + tipo + "] " + mensagem + Environment.NewLine);
                 }
                 catch { }
             }

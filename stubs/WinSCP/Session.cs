@@ -131,8 +131,9 @@ namespace WinSCP
             var resultado = new TransferOperationResult();
             try
             {
+                FtpWebRequest pedido = sftp == null ? Ftp(remotePath, WebRequestMethods.Ftp.UploadFile) : null;
                 using (FileStream origem = File.OpenRead(localPath))
-                using (Stream destino = sftp != null ? sftp.Create(remotePath) : Ftp(remotePath, WebRequestMethods.Ftp.UploadFile).GetRequestStream())
+                using (Stream destino = pedido == null ? sftp.Create(remotePath) : pedido.GetRequestStream())
                 {
                     var buffer = new byte[32768];
                     long enviado = 0;
@@ -144,8 +145,7 @@ namespace WinSCP
                         FileTransferProgress?.Invoke(this, new FileTransferProgressEventArgs { FileName = localPath, FileProgress = (double)enviado / origem.Length });
                     }
                 }
-                if (sftp == null)
-                    ultimoPedido.GetResponse().Close();
+                pedido?.GetResponse().Close();
                 if (remove)
                     File.Delete(localPath);
                 FileTransferred?.Invoke(this, new TransferEventArgs { FileName = localPath, Destination = remotePath });
@@ -176,15 +176,13 @@ namespace WinSCP
 
         private SftpClient Sftp => sftp ?? throw new InvalidOperationException("Sessão SFTP não está aberta");
 
-        private FtpWebRequest ultimoPedido;
-
         private FtpWebRequest Ftp(string caminho, string metodo)
         {
-            ultimoPedido = (FtpWebRequest)WebRequest.Create(new Uri("ftp://" + opcoes.HostName + ":" + opcoes.PortNumber + "/" + caminho));
-            ultimoPedido.Method = metodo;
-            ultimoPedido.UseBinary = true;
-            ultimoPedido.Credentials = new NetworkCredential(opcoes.UserName, opcoes.Password);
-            return ultimoPedido;
+            var pedido = (FtpWebRequest)WebRequest.Create(new Uri("ftp://" + opcoes.HostName + ":" + opcoes.PortNumber + "/" + caminho));
+            pedido.Method = metodo;
+            pedido.UseBinary = true;
+            pedido.Credentials = new NetworkCredential(opcoes.UserName, opcoes.Password);
+            return pedido;
         }
 
         private static ConnectionInfo Conexao(SessionOptions o)
