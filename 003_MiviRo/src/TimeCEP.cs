@@ -28,10 +28,14 @@ PRIMARY KEY (cep))");
         {
             infocep = new InfoCEP(); 
             if (!InitDB()) return false;
+            string cc = "";
+            for (int idx = 0; idx < cep.Length; idx++)
+                if (cep[idx] >= '0' && cep[idx] <= '9')
+                    cc += cep[idx].ToString();
             using (SQLiteCommand cmd = _conn.CreateCommand())
             {
                 cmd.CommandText = "SELECT logradouro,complemento,bairro,cidade,estado,ibge FROM CEP where cep=@cep";
-                cmd.Parameters.Add(new SQLiteParameter("cep", cep));
+                cmd.Parameters.Add(new SQLiteParameter("cep", cc));
                 bool erro = true;
                 try
                 {
@@ -46,10 +50,6 @@ PRIMARY KEY (cep))");
                         {
                             if (!sr.IsDBNull(0) && !sr.IsDBNull(1) && !sr.IsDBNull(2) && !sr.IsDBNull(3) && !sr.IsDBNull(4) && !sr.IsDBNull(5))
                             {
-                                string cc = "";
-                                for (int idx = 0; idx < cep.Length; idx++)
-                                    if (cep[idx] >= '0' && cep[idx] <= '9')
-                                        cc += cep[idx].ToString();
                                 int ccep;
                                 if (int.TryParse(cc, out ccep))
                                 {

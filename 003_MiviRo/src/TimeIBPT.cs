@@ -27,7 +27,7 @@ namespace MiviRo
             long ncm = 0;
             long.TryParse(NCM ?? "0", out ncm);
 
-            return string.Format("{0:00\\.0000\\.00} {1} {2} {3} {4} : Est:{5} | Nac:{6} | Imp:{7}",
+            return string.Format("{0:0000\\.00\\.00} {1} {2} {3} {4} : Est:{5} | Nac:{6} | Imp:{7}",
                 ncm,
                 UF ?? "(UF)", Descricao ?? "(Descrição)", TimeIBPT.Chave, TimeIBPT.Versao,
                 AlqEst, AlqNac, AlqImp);

@@ -43,6 +43,13 @@ namespace Testes.MiviRo
             Assert.Equal(info.Logradouro, doCache.Logradouro);
             Assert.Equal("de 612 a 1510 - lado par", doCache.Complemento);
 
+            Cache("CEP", "DELETE FROM cep WHERE cep=30130010");
+            Assert.True(TimeCEP.Consulta("30130-010", out info));
+            Cache("CEP", "UPDATE cep SET bairro='do cache' WHERE cep=30130010");
+            Assert.True(TimeCEP.Consulta("30130-010", out info));
+            Assert.Equal("do cache", info.Bairro);
+            Assert.True(TimeCEP.Consulta("30130-010", out info, SemWEB: true));
+
             Assert.False(TimeCEP.Consulta("99999999", out info));
         }
 
@@ -86,6 +93,7 @@ namespace Testes.MiviRo
             }
             Assert.Equal("84713019", escolhida.NCM);
             Assert.Equal(13.45, escolhida.AlqNac);
+            Assert.StartsWith("8471.30.19 SP", escolhida.ToString());
 
             using (var d = new Dialogo(f => f is IBPTEscolher && Dialogo.Clicar(f, DialogResult.Cancel)))
                 Assert.False(TimeIBPT.Equivalente("84713000", "SP", out escolhida));
@@ -95,7 +103,7 @@ namespace Testes.MiviRo
         {
             var lista = Dialogo.Todos(f).OfType<ListBox>().Single();
             Assert.Equal(3, lista.Items.Count);
-            Assert.StartsWith("84.7130.12 SP", lista.Items[0].ToString());
+            Assert.StartsWith("8471.30.12 SP", lista.Items[0].ToString());
             lista.SelectedIndex = indice;
             return Dialogo.OK(f);
         }
