@@ -64,24 +64,35 @@ namespace Evvalix
                 var chave = p.GetCustomAttribute<CFChave>();
                 if (chave == null || !p.CanWrite) continue;
                 string texto = raiz?.Element(chave.Secao)?.Element(chave.Nome ?? p.Name)?.Value;
-                object valor = chave.Padrao;
-                try
+                if (texto == null || !Definir(p, chave, texto))
+                    Definir(p, chave, null);
+            }
+        }
+
+        /// <summary>
+        /// Define a propriedade com o texto lido (ou o valor padrão da chave se o texto for null); false se não converter
+        /// </summary>
+        private bool Definir(PropertyInfo p, CFChave chave, string texto)
+        {
+            object valor = chave.Padrao;
+            try
+            {
+                if (texto != null)
                 {
-                    if (texto != null)
-                    {
-                        if (chave.Criptografado && tipo == TipoConfig.Segura)
-                            texto = Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(texto), null, DataProtectionScope.LocalMachine));
-                        valor = Converter(texto, p.PropertyType);
-                    }
-                    else if (valor != null && !p.PropertyType.IsInstanceOfType(valor))
-                        valor = Converter(Convert.ToString(valor, CultureInfo.InvariantCulture), p.PropertyType);
-                    if (valor != null)
-                        p.SetValue(this, valor);
+                    if (chave.Criptografado && Tipo == TipoConfig.Segura)
+                        texto = Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(texto), null, DataProtectionScope.LocalMachine));
+                    valor = Converter(texto, p.PropertyType);
                 }
-                catch (Exception ex)
-                {
-                    Log.Add("Configuração " + chave.Secao + "/" + (chave.Nome ?? p.Name) + ": " + ex.Message, "ERRO");
-                }
+                else if (valor != null && !p.PropertyType.IsInstanceOfType(valor))
+                    valor = Converter(Convert.ToString(valor, CultureInfo.InvariantCulture), p.PropertyType);
+                if (valor != null)
+                    p.SetValue(this, valor);
+                return true;
+            }
+            catch (Exception ex)
+            {
+                Log.Add("Configuração " + chave.Secao + "/" + (chave.Nome ?? p.Name) + ": " + ex.Message, "ERRO");
+                return false;
             }
         }
 

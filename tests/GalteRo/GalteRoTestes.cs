@@ -21,7 +21,7 @@ namespace Testes.GalteRo
             Directory.CreateDirectory(global::GalteRo.MiviTor.pathBase);
             string senha = Convert.ToBase64String(ProtectedData.Protect(Encoding.UTF8.GetBytes("segredo"), null, DataProtectionScope.LocalMachine));
             File.WriteAllText(Path.Combine(global::GalteRo.MiviTor.pathBase, "mivitor.xml"),
-                "<MiviTor><Compact><qtd>5</qtd><pct>0.75</pct></Compact><Base><BasePadrao>C</BasePadrao></Base>" +
+                "<MiviTor><Compact><qtd>5</qtd><pct>0.75</pct></Compact><Base><BasePadrao>C</BasePadrao><QtdManter>dez</QtdManter></Base>" +
                 "<RalneTor><Cliente>Loja Exemplo</Cliente><Desenvolvimento>false</Desenvolvimento></RalneTor>" +
                 "<Proxy><ProxyHabilitado>false</ProxyHabilitado><ProxyHost>proxy.local</ProxyHost><ProxyUser>usuario</ProxyUser>" +
                 "<ProxyPassword>" + senha + "</ProxyPassword></Proxy></MiviTor>");
@@ -36,7 +36,7 @@ namespace Testes.GalteRo
             Assert.Equal("C", c.BasePadrao);
             Assert.Equal("Loja Exemplo", c.Cliente);
             Assert.False(c.Desenvolvimento);
-            Assert.Equal(10, c.QtdManter);
+            Assert.Equal(10, c.QtdManter); // "dez" no arquivo não converte: fica o padrão
             Assert.Equal(8080, c.ProxyPort);
             Assert.Equal(ProxyMethod.HTTP, c.ProxyMetodo);
             Assert.Equal("segredo", c.ProxyPassword);
