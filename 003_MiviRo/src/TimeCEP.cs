@@ -62,6 +62,7 @@ PRIMARY KEY (cep))");
                                 }
                             }
                         }
+                        if (!sr.IsClosed) sr.Close();
                     }
                 }
                 catch
