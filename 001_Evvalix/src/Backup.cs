@@ -85,7 +85,10 @@ namespace Evvalix
                             Log.Debug("BackupDB: VACUUM OK");
                     }
                     else
+                    {
                         Log.Debug("!BackupDB: COMMIT FALHOU");
+                        Conexao.RollbackTransaction();
+                    }
                 }
                 WWindow.Close(ref w);
             }

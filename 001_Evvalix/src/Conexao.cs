@@ -140,7 +140,7 @@ namespace Evvalix
                 if (InicioTransacao > DateTime.MinValue) // Se é conhecido o tempo da transação: mostra no log se demorou mais de 1 segundo
                 {
                     TimeSpan ts = DateTime.Now.Subtract(InicioTransacao);
-                    if (ts.Seconds > 1)
+                    if (ts.TotalSeconds > 1)
                         Log.Add("COMMIT TRANSACTION [" + DescricaoTransacao + "] = " + ts.TotalMilliseconds.ToString("N0") + "ms", "DB");
                     InicioTransacao = DateTime.MinValue;
                 }
@@ -181,7 +181,7 @@ namespace Evvalix
                 if (InicioTransacao > DateTime.MinValue) // Se é conhecido o tempo da transação: mostra no log se demorou mais de 1 segundo
                 {
                     TimeSpan ts = DateTime.Now.Subtract(InicioTransacao);
-                    if (ts.Seconds > 1)
+                    if (ts.TotalSeconds > 1)
                         Log.Add("ROLLBACK TRANSACTION [" + DescricaoTransacao + "] = " + ts.TotalMilliseconds.ToString("N0") + "ms", "DB");
                     InicioTransacao = DateTime.MinValue;
                 }

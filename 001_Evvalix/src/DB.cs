@@ -292,7 +292,7 @@ namespace Evvalix
             if (!TabelaExiste(tabela))
                 return false;
             // Tenta criar a trigger
-            return DB.ExecData(manualTrigger, null, null) > 0;
+            return DB.ExecData(manualTrigger, null, null) > -1;
         }
 
         public static bool TabelaExiste(string tabela)
@@ -322,7 +322,7 @@ namespace Evvalix
             string ret = "";
             foreach(KeyValuePair<string,object> kv in this)
             {
-                ret += kv.Key + "=" + kv.Value.ToString() + ", ";
+                ret += kv.Key + "=" + kv.Value?.ToString() + ", ";
             }
             return ret;
         }

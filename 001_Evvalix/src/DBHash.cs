@@ -16,12 +16,11 @@ namespace Evvalix
             {
                 string tab = sqlr.GetString(0);
                 string sql = sqlr.GetString(1);
-                char[] c = { '(', ')' };
-                sql = sql.Split(c)[1];
+                sql = sql.Substring(sql.IndexOf('(') + 1, sql.LastIndexOf(')') - sql.IndexOf('(') - 1);
                 string[] campos = sql.Split(',');
                 string _campos = "";
                 for (int i = 0; i < campos.Length; i++)
-                    _campos += campos[i].Split(' ')[0] + "||";
+                    _campos += campos[i].Trim().Split(' ')[0] + "||";
                 _campos = _campos.Substring(0, _campos.Length - 2);
                 _Tabs.Add(tab, _campos);
             }

@@ -211,7 +211,7 @@ namespace Evvalix
             if (DB.QueryScalar("select max(Id) from " + Tabela + (string.IsNullOrEmpty(condicao) ? "" : " where " + condicao), out ret) > 0)
                 int.TryParse(ret.ToString(), out id);
 
-            if (id == -1)
+            if (id < 1)
                 return false;
 
             return Get(ref elemento, id, IncluiHash);
@@ -246,11 +246,11 @@ namespace Evvalix
                 {
                     prop.SetValue(elemento, val);
                     if (mdc.DescricaoConsulta)
-                        elemento.DescricaoConsulta = val.ToString();
+                        elemento.DescricaoConsulta = val?.ToString();
                 }
                 catch (Exception ex)
                 {
-                    string mens = "Erro em " + elemento.GetType().Name + ".Get Valor:" + val.GetType().FullName + " / Propriedade:" + prop.PropertyType.FullName + "\n"  + ex.Message + "\n";
+                    string mens = "Erro em " + elemento.GetType().Name + ".Get Valor:" + val?.GetType().FullName + " / Propriedade:" + prop.PropertyType.FullName + "\n"  + ex.Message + "\n";
                     MessageBox.Show(mens, elemento.GetType().Name + ".GetToElemento", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 }
             }
@@ -299,7 +299,7 @@ namespace Evvalix
                 if (GetToElemento(ref elemento, dataReader))
                 {
                     if (descInd > -1)
-                        elemento.DescricaoConsulta = dataReader.GetString(descInd);
+                        elemento.DescricaoConsulta = dataReader.IsDBNull(descInd) ? null : dataReader.GetString(descInd);
                     elementos.Add(elemento);
                 }
             }
@@ -457,6 +457,8 @@ namespace Evvalix
                     if (!(PK.Nome == name && type == "INTEGER" && pk))
                     {
                         sb.AppendLine("Primeiro campo não é PK");
+                        erro = true;
+                        dataReader.Close();
                     }
                     else
                     {
@@ -863,21 +865,21 @@ namespace Evvalix
 
                 if (mdc.Tipo == MDTipo.Date)
                 {
-                    var data = DateTime.Parse(propInfo.GetValue(elemento, null).ToString());
+                    var data = DateTime.Parse(val.ToString());
                     parametros.Add(mdc.Nome, data.ToString("yyyy-MM-dd"));
                 }
                 else if(mdc.Tipo == MDTipo.DateTime)
                 {
-                    var data = DateTime.Parse(propInfo.GetValue(elemento, null).ToString());
+                    var data = DateTime.Parse(val.ToString());
                     parametros.Add(mdc.Nome, data.ToString("yyyy-MM-dd HH:mm:ss"));
                 }
                 else if (mdc.Tipo == MDTipo.Time)
                 {
-                    var data = DateTime.Parse(propInfo.GetValue(elemento, null).ToString());
+                    var data = DateTime.Parse(val.ToString());
                     parametros.Add(mdc.Nome, data.ToString("HH:mm:ss"));
                 }
                 else
-                    parametros.Add(mdc.Nome, propInfo.GetValue(elemento, null));                
+                    parametros.Add(mdc.Nome, val);                
             }
             return true;
         }

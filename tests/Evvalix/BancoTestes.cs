@@ -81,7 +81,7 @@ namespace Testes.Evvalix
             Assert.False(DB.QueryOne("SELECT COUNT(*) FROM CLIENTE WHERE Nome='Zé'"));
 
             Assert.False(DB.TabelaDatUpdTrigger("CLIENTE"));
-            DB.TabelaDatUpdTrigger("CLIENTE", "CREATE TRIGGER IF NOT EXISTS CLIENTE_DATUPD AFTER UPDATE OF Nome ON CLIENTE BEGIN UPDATE CLIENTE SET DatUpd='2020-01-02 00:00:00' WHERE Id=NEW.Id; END");
+            Assert.True(DB.TabelaDatUpdTrigger("CLIENTE", "CREATE TRIGGER IF NOT EXISTS CLIENTE_DATUPD AFTER UPDATE OF Nome ON CLIENTE BEGIN UPDATE CLIENTE SET DatUpd='2020-01-02 00:00:00' WHERE Id=NEW.Id; END"));
             DB.ExecData("UPDATE CLIENTE SET Nome='Ana Maria' WHERE Id=1");
             DB.QueryScalar("SELECT DatUpd FROM CLIENTE WHERE Id=1", out o);
             Assert.Equal(new DateTime(2020, 1, 2), o);

@@ -30,6 +30,14 @@ namespace Testes.Evvalix
         public string Observacao { get; set; }
     }
 
+    /// <summary>Entidade cuja tabela já existe com a PK fora da primeira coluna.</summary>
+    [MDElemento("VENDEDOR")]
+    public class Vendedor : GSElemento
+    {
+        [MDField(MDTipo.Text)]
+        public string Nome { get; set; }
+    }
+
     public class GSControllerTestes
     {
         public GSControllerTestes()
@@ -76,6 +84,7 @@ namespace Testes.Evvalix
             x = null;
             Assert.True(GSController<Produto>.GetLast(ref x, null));
             Assert.Equal("C3", x.Codigo);
+            Assert.False(GSController<Produto>.GetLast(ref x, "Preco > 1000"));
             x = null;
             Assert.True(GSController<Produto>.GetFromCodigo(ref x, "b2"));
             Assert.Equal("Porca", x.Descricao);
@@ -90,6 +99,16 @@ namespace Testes.Evvalix
             Assert.Equal("C3", Assert.Single(contem).Codigo);
             Assert.False(GSController<Produto>.GetToListConsulta(out List<Produto> nada, "xyz"));
             Assert.False(GSController<Produto>.GetToListConsulta(out nada, ""));
+
+            var semDescricao = new Produto { Codigo = "N1" };
+            Assert.True(GSController<Produto>.Put(semDescricao));
+            Assert.True(DB.QueryOne("SELECT COUNT(*) FROM PRODUTO WHERE Codigo='N1' AND Descricao=''"));
+            DB.ExecData("INSERT INTO PRODUTO (Codigo) VALUES ('N2')");
+            x = null;
+            Assert.True(GSController<Produto>.GetFromCodigo(ref x, "N2"));
+            Assert.Null(x.DescricaoConsulta);
+            Assert.True(GSController<Produto>.GetToList(out List<Produto> nulos, "Codigo='N2'"));
+            Assert.Single(nulos);
 
             Assert.True(GSController<Produto>.Delete(lido));
             x = null;
@@ -110,6 +129,16 @@ namespace Testes.Evvalix
             Fornecedor lido = null;
             Assert.True(GSController<Fornecedor>.Get(ref lido, f.Id));
             Assert.Equal("nova", lido.Observacao);
+        }
+
+        [Fact]
+        public void E4_MetadataOK_acusa_PK_fora_do_lugar()
+        {
+            DB.ExecData("DROP TABLE IF EXISTS VENDEDOR");
+            DB.ExecData("CREATE TABLE VENDEDOR (Nome Text, Id INTEGER PRIMARY KEY AUTOINCREMENT, DatUpd DateTime, IdUsuCri Int, IdUsuLogado Int, HashNo Int)");
+            Assert.True(GSController<Vendedor>.ControllerOK);
+            Assert.False(GSController<Vendedor>.MetadataOK(out string msg));
+            Assert.Contains("Primeiro campo não é PK", msg);
         }
 
         [Fact]

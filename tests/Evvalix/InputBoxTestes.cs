@@ -1,4 +1,5 @@
 using System;
+using System.Windows.Forms;
 using Evvalix.Forms;
 using Xunit;
 
@@ -68,6 +69,10 @@ namespace Testes.Evvalix
             using (new Dialogo(f => Dialogo.Digitar(f, "01/02/2023 14:30")))
                 Assert.True(InputBox.Show("Data", "Teste", ref d, InputBoxValidação.Nada));
             Assert.Equal(new DateTime(2023, 2, 1, 14, 30, 0), d);
+            d = new DateTime(2023, 2, 1, 14, 30, 15);
+            using (new Dialogo(f => Dialogo.Clicar(f, DialogResult.OK, "OK")))
+                Assert.True(InputBox.Show("Data", "Teste", ref d, InputBoxValidação.Nada));
+            Assert.Equal(new DateTime(2023, 2, 1, 14, 30, 15), d);
 
             string amanha = DateTime.Today.AddDays(1).ToString("ddMMyyyy");
             using (new Dialogo(f => Dialogo.Digitar(f, amanha)))

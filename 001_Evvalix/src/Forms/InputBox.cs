@@ -120,6 +120,8 @@ namespace Evvalix.Forms
                 case 12:
                     v += "00";
                     break;
+                case 14:
+                    break;
                 default:
                     return false;
             }
