@@ -55,7 +55,7 @@ namespace MiviRo
             //Setting the Leap Indicator, Version Number and Mode values
             ntpData[0] = 0x1B; //LI = 0 (no warning), VN = 3 (IPv4 only), Mode = 3 (Client Mode)
 
-            var socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+            var socket = new Socket(ep.AddressFamily, SocketType.Dgram, ProtocolType.Udp);
             socket.Connect(ep);
 
             //Stops code hang if NTP is blocked
@@ -74,7 +74,7 @@ namespace MiviRo
             {
                 transmited = false;
             }
-            if(socket.Connected) socket.Close();
+            socket.Close();
 
             if (!transmited) return DateTime.MinValue;
 
@@ -102,9 +102,9 @@ namespace MiviRo
             return networkDateTimelocal;
         }
 
-        [PrincipalPermission(SecurityAction.Demand, Name = "SeSystemtimePrivilege")]
         private static bool SetSystemTime(DateTime dt)
         {
+            dt = dt.ToUniversalTime(); // SetSystemTime recebe UTC
             SystemTime st = new SystemTime();
             st.Year = (ushort)dt.Year;
             st.Month = (ushort)dt.Month;

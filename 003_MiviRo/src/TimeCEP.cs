@@ -43,6 +43,7 @@ PRIMARY KEY (cep))");
                     if (sr == null || !sr.HasRows)
                     {
                         erro = true;
+                        if (sr != null) sr.Close();
                     }
                     else
                     {

@@ -95,6 +95,7 @@ namespace MiviRo
                     if (sr == null || !sr.HasRows)
                     {
                         erro = true;
+                        if (sr != null) sr.Close();
                     }
                     else
                     {
@@ -209,7 +210,7 @@ namespace MiviRo
                 Log("!ConsultaWeb/INSERT = " + ex.Message);
             }
 
-            return true;
+            return ok;
         }
 
         public static bool Equivalente(string ncm, string uf, out AlqIBPT ibpt)

@@ -93,7 +93,12 @@ namespace MiviRo
                 msgErro = "Erro na conexão com " + DBFile + ": " + ex.Message;
 
             }
-            if (erro) UltimoErro = msgErro;
+            if (erro)
+            {
+                UltimoErro = msgErro;
+                conexoes.Remove(tipoDB); // a próxima chamada abre e verifica de novo
+                _conn.Close();
+            }
             return !erro;
         }
 
@@ -114,7 +119,7 @@ namespace MiviRo
 
         protected static void DeleteOldLogs()
         {
-            if (string.IsNullOrEmpty(LogFile)) return;
+            if (string.IsNullOrEmpty(LogFile) || !Directory.Exists(Path.GetDirectoryName(LogFile))) return;
             Log("Delete OLD LOGS");
             string[] arquivos = Directory.GetFiles(Path.GetDirectoryName(LogFile), "*.log");
             for (int i = 0; i < arquivos.Length - 10; i++)

@@ -78,6 +78,7 @@ namespace Testes.MiviRo
             Assert.True(TimeIBPT.Consulta("22030000", "SP", out AlqIBPT revalidada));
             Assert.Equal("Cervejas de malte", revalidada.Descricao);
 
+            Assert.False(TimeIBPT.ConsultaWeb("73181500", "RJ", out a)); // linha do serviço marcada inválida
             Assert.False(TimeIBPT.Consulta("11111111", "SP", out a));
             Assert.False(TimeIBPT.Equivalente("11111111", "SP", out a));
         }
@@ -108,6 +109,24 @@ namespace Testes.MiviRo
             return Dialogo.OK(f);
         }
 
+        /// <summary>Abre pelo InitDB da classe base um cache cujo arquivo não é um banco SQLite.</summary>
+        class CacheRuim : Time_DBClass
+        {
+            public static bool Abrir() => InitDB("RUIM", "SELECT 1");
+        }
+
+        [Fact]
+        public void R4_InitDB_falho_verifica_de_novo()
+        {
+            string pasta = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "PriteTo", "RUIM");
+            Directory.CreateDirectory(pasta);
+            File.WriteAllText(Path.Combine(pasta, "ruim.db"), new string('x', 2048));
+            Assert.False(CacheRuim.Abrir());
+            Assert.False(CacheRuim.Abrir());
+            File.Delete(Path.Combine(pasta, "ruim.db"));
+            Assert.True(CacheRuim.Abrir());
+        }
+
         [Fact]
         public void R3_NTP()
         {
@@ -117,6 +136,7 @@ namespace Testes.MiviRo
             Assert.InRange((t - DateTime.Now).TotalSeconds, -5, 5);
 
             Assert.Equal(DateTime.MinValue, NTPClient.GetNetworkTime(new IPEndPoint(IPAddress.Loopback, 124)));
+            Assert.Equal(DateTime.MinValue, NTPClient.GetNetworkTime(new IPEndPoint(IPAddress.IPv6Loopback, 124)));
             Assert.False(NTPClient.DefineDataHoraSistema(DateTime.Now));
         }
     }
