@@ -16,7 +16,7 @@ namespace Exemplos
             Console.WriteLine("FTPUpload: " + ftp + " -> /srv/stubs/ftp/clientes/" + Path.GetFileName(arquivo) + " " + Uploader.LastMessage);
 
             bool ssh = Uploader.SSHUpload(arquivo, "exemplo", false);
-            Console.WriteLine("SSHUpload: " + ssh + " -> ~Backups/Backup/MiviTorUploads/exemplo/" + Path.GetFileName(arquivo) + " " + Uploader.LastMessage);
+            Console.WriteLine("SSHUpload: " + ssh + " -> ~Backups/uploads/exemplo/" + Path.GetFileName(arquivo) + " " + Uploader.LastMessage);
         }
     }
 }

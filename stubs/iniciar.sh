@@ -34,12 +34,11 @@ id backupuser >/dev/null 2>&1 || useradd -m -s /bin/bash backupuser
 echo 'backupuser:<PASSWORD>' | chpasswd
 mkdir -p /Backup/MiviTorUploads
 chown -R backupuser /Backup/MiviTorUploads
-# usuário Backups do ralnetor.example: a pasta Backup/MiviTorUploads e o link uploads para ela
+# usuário Backups do ralnetor.example: a pasta uploads, com uma pasta por cliente
 id Backups >/dev/null 2>&1 || useradd --badname -m -s /bin/bash Backups 2>/dev/null || useradd -m -s /bin/bash Backups
 echo 'Backups:YOUR_PASSWORD' | chpasswd
-mkdir -p ~Backups/Backup/MiviTorUploads
-[ -L ~Backups/uploads ] || ln -s Backup/MiviTorUploads ~Backups/uploads
-chown -R Backups ~Backups/Backup
+mkdir -p ~Backups/uploads
+chown Backups ~Backups/uploads
 ssh-keygen -A >/dev/null
 mkdir -p /run/sshd
 if ! (exec 3<>/dev/tcp/127.0.0.1/2221) 2>/dev/null; then

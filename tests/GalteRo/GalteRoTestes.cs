@@ -56,7 +56,7 @@ namespace Testes.GalteRo
             Assert.Equal("246", a.AsInt);
             Assert.Equal("Seg Qua Sex ", a.ToString());
             a.AsInt = "17";
-            Assert.Equal("12467", a.AsInt);
+            Assert.Equal("17", a.AsInt);
 
             int hoje = (int)AgendaRalneTor.Hoje();
             Assert.True(new AgendaRalneTor(hoje).PodeHoje());
@@ -64,14 +64,14 @@ namespace Testes.GalteRo
 
             var b = new AgendaRalneTor();
             b.Copy(a);
-            Assert.Equal("12467", b.AsInt);
+            Assert.Equal("17", b.AsInt);
 
             using (new Dialogo(f => Marcar(f, "Terça") && Dialogo.OK(f)))
                 Assert.True(b.Edit());
-            Assert.Equal("123467", b.AsInt);
+            Assert.Equal("137", b.AsInt);
             using (new Dialogo(f => Marcar(f, "Quinta") && Dialogo.Clicar(f, DialogResult.Cancel)))
                 Assert.False(b.Edit());
-            Assert.Equal("123467", b.AsInt);
+            Assert.Equal("137", b.AsInt);
         }
 
         static bool Marcar(Form f, string dia)
@@ -168,8 +168,10 @@ namespace Testes.GalteRo
             Assert.True(lista.Query(null, "MiviTor", serie + " [Loja] " + Environment.MachineName + @"\" + Environment.UserName).OK);
             Assert.Equal(2, lista.Count);
             Mensagem m = lista.Single(x => x.Texto.EndsWith(serie + ".7z"));
+            Assert.Equal("ok /bkp/" + serie + ".7z", m.Texto);
             Assert.Equal(3, m.Tag);
             Assert.Equal(0, lista.Single(x => x != m).Tag);
+            Assert.Equal("falhou /bkp/" + serie + "_2.7z", lista.Single(x => x != m).Texto);
 
             string anterior = MensagemHelper.HostTelemetria;
             MensagemHelper.HostTelemetria = "http://127.0.0.1:9";

@@ -66,11 +66,16 @@ namespace Testes.GalteRo
             Assert.Equal(new[] { StatusUpload.Conectando, StatusUpload.Conectado, StatusUpload.Mensagem }, vistos.Take(3).ToArray());
             Assert.Equal(StatusUpload.Enviado, vistos.Last());
             Assert.Equal(300000, progresso.Last());
-            string home = "/home/Backups/Backup/MiviTorUploads/" + cliente;
+            string home = "/home/Backups/uploads/" + cliente;
             Assert.Equal(File.ReadAllBytes(arquivo), File.ReadAllBytes(Path.Combine(home, Path.GetFileName(arquivo))));
 
             Assert.False(Uploader.SSHUpload(arquivo, cliente, false));
             Assert.Equal("Arquivo já existente no host", Uploader.LastMessage);
+
+            string semPermissao = "/home/Backups/uploads/" + cliente + "_root"; // pasta do root: Backups não grava
+            Directory.CreateDirectory(semPermissao);
+            Assert.False(Uploader.SSHUpload(arquivo, cliente + "_root", false));
+            Assert.Empty(Directory.GetFiles(semPermissao));
         }
     }
 }

@@ -82,6 +82,7 @@ namespace GalteRo
                     return;
                 }
 
+                Domingo = Segunda = Terca = Quarta = Quinta = Sexta = Sabado = false; // a nova agenda substitui a anterior
                 foreach (var item in value)
                 {
                     if ('1'.Equals(item))
@@ -125,7 +126,7 @@ namespace GalteRo
         }
         public override string ToString()
         {
-            if (semana == Semana.Nenhum)
+            if (!(Domingo || Segunda || Terca || Quarta || Quinta || Sexta || Sabado))
                 return "Nenhum";
             return (Domingo ? "Dom " : "") +
                 (Segunda ? "Seg " : "") +

@@ -28,8 +28,8 @@ namespace GalteRo
     private static string ServiçoExe1 = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "PriteTo", "MiviTor", "MiviTorSvc.exe");
 
     /// <summary>
-    /// Service executable in the app's startup folder, used for the version check, for installation
-    /// and by the script's del step.
+    /// Service executable in the app's startup folder, used for the version check and for
+    /// installation.
     /// </summary>
     private static string ServiçoExe = Path.Combine(Application.StartupPath, "MiviTorSvc.exe");
 
@@ -62,14 +62,14 @@ namespace GalteRo
       try
       {
         VersaoInstalada = FileVersionInfo.GetVersionInfo(ServiçoExe).FileVersion;
-        // The version strings are compared as text. Installed newer or equal both return Não, so
-        // only an installed version that sorts lower reaches Sim below.
-        if (VersaoInstalada.CompareTo(VersaoEmbutido) > 0)
+        // The versions are compared part by part as numbers. Installed newer or equal both return
+        // Não, so only an older installed version reaches Sim below.
+        if (new Version(VersaoInstalada).CompareTo(new Version(VersaoEmbutido)) > 0)
         {
           mensagem = "Versão atual do serviço [" + VersaoEmbutido + "] OK";
           return TipoAtualizavel.Não;
         }
-        else if (VersaoInstalada.CompareTo(VersaoEmbutido) == 0)
+        else if (new Version(VersaoInstalada).CompareTo(new Version(VersaoEmbutido)) == 0)
         {
           mensagem = "Versão atual do serviço [" + VersaoEmbutido + "] já está atualizada";
           return TipoAtualizavel.Não;
@@ -184,7 +184,7 @@ namespace GalteRo
       }
       // xcopy /D copies only files newer than the ones at the target, /E includes subfolders and
       // /Y skips overwrite prompts.
-      cmd += "del /q \"" + ServiçoExe + "\"\r\necho Copiando arquivos...\r\nxcopy /D /E /Y \"" + path + "*.exe\" \"" + MiviTor.pathBase + "\" >> \"" + output + "\"\r\nxcopy /D /E /Y \"" + path + "*.dll\" \"" + MiviTor.pathBase + "\" >> \"" + output + "\"\r\n\r\n";
+      cmd += "del /q \"" + ServiçoExe1 + "\"\r\necho Copiando arquivos...\r\nxcopy /D /E /Y \"" + path + "*.exe\" \"" + MiviTor.pathBase + "\" >> \"" + output + "\"\r\nxcopy /D /E /Y \"" + path + "*.dll\" \"" + MiviTor.pathBase + "\" >> \"" + output + "\"\r\n\r\n";
 
       // Restarts the service only if it was stopped above; a stopped service stays stopped.
       if (pararAntesServico)

@@ -148,7 +148,7 @@ namespace GalteRo
         {
             if (string.IsNullOrEmpty(value))
                 return "";
-            string[] ext = value.Split(new char[] { ' ', '|', ',' });
+            string[] ext = value.Split(new char[] { ' ', '|', ',' }, StringSplitOptions.RemoveEmptyEntries);
             return String.Join(" ", ext);
         }
 

@@ -43,6 +43,7 @@ namespace GalteRo
               // On an exception ret stays false, and the message carries the exception text
               // instead of a 7-Zip result.
               mensagem = "Erro ao extrair: " + ex.Message;
+              File.Delete(tempFile);
 
           }
 
@@ -93,6 +94,7 @@ namespace GalteRo
           // The listed codes (0, 1, 2, 7, 8, 255) are cast by number to Retorno7Zip; any other
           // code, such as 3, becomes ErroNaoIdentificado.
           retorno7Zip = CodigoNaoIdent == false ? (Retorno7Zip)process.ExitCode : Retorno7Zip.ErroNaoIdentificado;
+          process.Close();
 
           TLog.Add(mensagem, ret == true ? "EXTRACT" : "ERRO");
 
@@ -232,6 +234,7 @@ namespace GalteRo
           msg = Mensagem7Zip(process.ExitCode, ref ret, ref CodigoNaoIdent);
 
           retorno7Zip = CodigoNaoIdent == false ? (Retorno7Zip)process.ExitCode : Retorno7Zip.ErroNaoIdentificado;
+          process.Close();
 
           mensagem = msg;
           // The captured output is logged only on failure, for diagnosis; in GUI mode it is empty.

@@ -39,7 +39,7 @@ namespace GalteRo
             msg.DataHora = DateTime.Now;
             msg.Identidade = serieAutocom + " [" + cliente + "] " + Environment.MachineName + @"\" + Environment.UserName;
             msg.Topico = "MiviTor";
-            msg.Texto = destino;
+            msg.Texto = mensagem + " " + destino;
             // Tag packs two flags as bits, 1 for success and 2 for ralneTor; a failed ralneTor
             // backup gives 2 and a successful one gives 3.
             msg.Tag = (sucesso == true ? 1 : 0) + (ralneTor == true ? 2 : 0);

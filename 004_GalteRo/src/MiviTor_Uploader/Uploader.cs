@@ -212,6 +212,7 @@ namespace MiviTor_Uploader
                 {
                     if (!somenteTeste)
                     {
+                        sw.Restart();
                         TransferOperationResult transferResult;
                         transferResult = session.PutFiles(arquivo, (!string.IsNullOrEmpty(pasta) ? pasta + "/" : "") + (Path.GetFileName(arquivo)), false, new TransferOptions() { TransferMode = TransferMode.Binary, OverwriteMode = OverwriteMode.Overwrite });
 
@@ -233,6 +234,7 @@ namespace MiviTor_Uploader
             catch (Exception ex)
             {
                 Status(StatusUpload.Erro, ex.Message);
+                session.Close();
             }
             if (GUI)
                 Evvalix.WWindow.Close(ref w);
@@ -305,17 +307,17 @@ namespace MiviTor_Uploader
                     }
                     if (!existe)
                     {
-                        session.CreateDirectory("./Backup/MiviTorUploads/" + cliente);
+                        session.CreateDirectory("./uploads/" + cliente);
                     }
                     Status(StatusUpload.Mensagem, "Verificando arquivo já existente");
-                    var lista = session.EnumerateRemoteFiles("./Backup/MiviTorUploads/" + cliente, Path.GetFileName(arquivo),
+                    var lista = session.EnumerateRemoteFiles("./uploads/" + cliente, Path.GetFileName(arquivo),
                         EnumerationOptions.MatchDirectories).ToList();
                     bool mesmoTamanho = false;
                     FileInfo fi = new FileInfo(arquivo);
 
                     _tamanho = fi.Length;
                     _arquivo = arquivo;
-                    if (lista.Count() > 0 && lista[0].Length32 == fi.Length)
+                    if (lista.Count() > 0 && lista[0].Length == fi.Length)
                         mesmoTamanho = true;
                     if (!mesmoTamanho)
                     {
@@ -323,8 +325,7 @@ namespace MiviTor_Uploader
                         // Enviar arquivo
                         Status(StatusUpload.Enviando);
                         //Transferindo o arquivo .zip
-                        session.PutFiles(arquivo, "./uploads/" + cliente + "/" + Path.GetFileName(arquivo));
-                        envio = true;
+                        envio = session.PutFiles(arquivo, "./uploads/" + cliente + "/" + Path.GetFileName(arquivo)).IsSuccess;
                     }
                     else
                     {
@@ -353,6 +354,7 @@ namespace MiviTor_Uploader
                 Total = TimeSpan.FromSeconds(total),
                 Falta = TimeSpan.FromSeconds(total - sw.Elapsed.TotalSeconds),
                 Enviado = (long)Math.Round(_tamanho * e.FileProgress, 0),
+                Tamanho = _tamanho,
                 Status = StatusUpload.Enviando
             });
         }
@@ -372,9 +374,6 @@ namespace MiviTor_Uploader
         private static void Status(StatusUpload status, string msg = "")
         {
             LastMessage = msg;
-            // Evitar exceção por causa de OnUpload não inicializado
-            if (OnUpload == null)
-                return;
 
             UploadEventArgs ue = new UploadEventArgs() { Status = status, Host = Host, Mensagem = "", Tamanho = _tamanho };
             switch (status)
@@ -399,7 +398,9 @@ namespace MiviTor_Uploader
                     return;
             }
             ue.Mensagem += msg;
-            OnUpload(ue);
+            // Evitar exceção por causa de OnUpload não inicializado
+            if (OnUpload != null)
+                OnUpload(ue);
         }
         private static void Status(UploadEventArgs e)
         {
@@ -409,9 +410,9 @@ namespace MiviTor_Uploader
                 switch (e.Status)
                 {
                     case StatusUpload.Enviando:
-                        if (e.Enviado == 0 || w.ProgressoMaximo < (int)e.Tamanho)
-                            w.ProgressoMaximo = (int)e.Tamanho;
-                        w.SetProgresso((int)e.Enviado, "Enviando...");
+                        if (e.Enviado == 0 || w.ProgressoMaximo < (int)(e.Tamanho / 1024)) // em KB: cabe em int acima de 2 GB
+                            w.ProgressoMaximo = (int)(e.Tamanho / 1024);
+                        w.SetProgresso((int)(e.Enviado / 1024), "Enviando...");
                         break;
                     case StatusUpload.Enviado:
                         w.Texto = "Arquivo enviado!";
