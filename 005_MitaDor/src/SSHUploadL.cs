@@ -72,18 +72,18 @@ namespace MitaDor
             {
                 return false;
             }
-            MessageBox.Show(arquivoOrigem + "\n" + pastaUsuario);
+            if (GUI)
+                MessageBox.Show(arquivoOrigem + "\n" + pastaUsuario);
             bool result = false;
-            using (SftpClient client = new SftpClient(host, port, user, password))
+            using (SftpClient client = new SftpClient(connectionInfo()))
             {
                 client.HostKeyReceived += Client_HostKeyReceived;
                 try
                 {
                     client.Connect();
                     Log.Add("Iniciando upload.");
-                    new UploadBKP(client, pastaUsuario, arquivoOrigem).ShowDialog();
+                    result = new UploadBKP(client, pastaUsuario, arquivoOrigem).ShowDialog() == DialogResult.OK; // OK só quando o envio terminou
                     Log.Add("Finalizando upload.");
-                    result = true;
                     return result;
                 }
                 catch (Exception ex)
@@ -99,7 +99,7 @@ namespace MitaDor
             Chave(chave);
             Log.Add("Checando se pasta existe:" + folder);
             bool result = false;
-            using (SftpClient client = new SftpClient(host, port, user, password))
+            using (SftpClient client = new SftpClient(connectionInfo()))
             {
                 Log.Add("SftpCliente cliado");
                 client.HostKeyReceived += Client_HostKeyReceived;

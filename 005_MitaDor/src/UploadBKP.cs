@@ -2,7 +2,7 @@
  * Uploads a local file through an SFTP client that the caller has already connected, while a
  * borderless progress bar shows how far it has got. The upload starts when the window loads and
  * runs on a thread-pool task. The progress callback is passed to the window's thread, then the
- * client is disconnected and the window closes.
+ * client is disconnected and the window closes with OK; a failed upload closes it without OK.
  */
 using Renci.SshNet;
 using System;
@@ -47,14 +47,22 @@ namespace MitaDor
 
         private async void UploadBKP_Load(object sender, EventArgs e)
         {
-            await Upload();
+            try
+            {
+                await Upload();
+            }
+            catch (Exception)
+            {
+                // Falha no envio: a janela fecha sem OK e o chamador desconecta o cliente
+                this.Close();
+            }
         }
 
         async Task Upload()
         {
             await Task.Run(() =>
             {
-                using (var fileStream = new FileStream(ArquivoOrigem, FileMode.Open))
+                using (var fileStream = new FileStream(ArquivoOrigem, FileMode.Open, FileAccess.Read))
                 {
                     var max = fileStream.Length;
                     sftpClient.UploadFile(fileStream, PastaUsuario + "/" +Path.GetFileName(ArquivoOrigem), (bytesUploaded) =>
@@ -75,6 +83,7 @@ namespace MitaDor
             });
 
             // After the await, this line runs back on the window's thread.
+            this.DialogResult = DialogResult.OK;
             this.Close();
         }
 

@@ -72,6 +72,23 @@ namespace Testes.MitaDor
         }
 
         [Fact]
+        public void M1_Upload_sem_GUI_arquivo_aberto_e_arquivo_faltando()
+        {
+            string arquivo = Arquivo("aberto por outro programa");
+            string pasta = "cliente_" + Guid.NewGuid().ToString("N").Substring(0, 6);
+            using (var d = new Dialogo(f => !(f is UploadBKP) && Dialogo.OK(f)))
+            {
+                using (File.Open(arquivo, FileMode.Open, FileAccess.Read, FileShare.Read))
+                    Assert.True(SSHUploadL.Upload(arquivo, pasta, false, ChaveServidor()));
+                Assert.Equal(0, d.Respondidas);
+            }
+            Assert.Equal(File.ReadAllText(arquivo), File.ReadAllText(Path.Combine("/Backup/MiviTorUploads", pasta, Path.GetFileName(arquivo))));
+
+            Assert.False(SSHUploadL.Upload(Path.Combine(Ambiente.Pasta, "nao_existe.7z"), pasta, false, ChaveServidor()));
+            Assert.Empty(Application.OpenForms.Cast<Form>());
+        }
+
+        [Fact]
         public void M1_Chave_do_host_errada_e_recusada()
         {
             string chave = string.Join(",", Enumerable.Repeat("1", 16));
