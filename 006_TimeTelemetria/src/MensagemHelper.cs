@@ -1,4 +1,5 @@
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -70,12 +71,14 @@ namespace TimeTelemetria
                         return true;
                     }
                 }
+                httpResponse.Close();
                 response = "";
                 return false;
             }
             catch (Exception ex)
             {
                 UltimaExcecao = ex;
+                MensagemHelper.UltimoStatusCode = ((ex as WebException)?.Response as HttpWebResponse)?.StatusCode ?? 0;
                 response = "";
                 return false;
             }
@@ -154,18 +157,10 @@ namespace TimeTelemetria
                 }
                 else if ((retorno.StartsWith("[")) && (retorno.EndsWith("]")))
                 {
-                    retorno = retorno.Substring(1, retorno.Length - 2);
-                    while (!string.IsNullOrEmpty(retorno))
+                    foreach (JToken item in JArray.Parse(retorno))
                     {
-                        int pos = retorno.IndexOf('}');
-                        if (pos > 0)
-                        {
-                            Mensagem novaMensagem = new Mensagem(retorno.Substring(0, pos));
-                            mensagens.Add(novaMensagem);
-                            retorno = (retorno.Length <= pos + 2) ? "" : retorno.Substring(pos + 2);
-                        }
-                        else
-                            break;
+                        Mensagem novaMensagem = new Mensagem(item.ToString());
+                        mensagens.Add(novaMensagem);
                     }
                     return new RetornoTelemetria { OK = true, Msg = mensagens.Count.ToString() + " mensagens adicionadas" };
                 }

@@ -67,7 +67,7 @@ namespace Testes.TimeTelemetria
         {
             string sistema = Unico("SIS");
             Mensagem a = Enviar(sistema, "Backup", "loja 1", "primeira", 1);
-            Enviar(sistema, "Backup", "loja 2", "segunda");
+            Enviar(sistema, "Backup", "loja 2", "segunda {com chaves}");
             Enviar(sistema, "Erro", "loja 1", "terceira");
 
             var lista = new List<Mensagem>();
@@ -80,7 +80,7 @@ namespace Testes.TimeTelemetria
             Assert.Equal(Prioridade.Urgente, lida.Prioridade);
 
             Assert.True(lista.Query(sistema, "Backup").OK);
-            Assert.Equal(new[] { "primeira", "segunda" }, lista.Select(x => x.Texto).OrderBy(x => x));
+            Assert.Equal(new[] { "primeira", "segunda {com chaves}" }, lista.Select(x => x.Texto).OrderBy(x => x));
             Assert.True(lista.Query(sistema).OK);
             Assert.Equal(3, lista.Count);
             Assert.All(lista, x => Assert.Equal(sistema, x.Sistema));
