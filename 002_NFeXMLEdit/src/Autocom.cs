@@ -75,7 +75,8 @@ namespace NFeXMLEdit
                 case 1:
                     // Apenas 1 Drive encontrado
                     Base = listaBases[0];
-                    return true;
+                    NDrive = listaBases[0];
+                    break;
                 default:
                     // 2 ou mais drives achados
                     object[] b = new object[listaBases.Count];

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using System.Windows.Forms;
 using System.Xml.Linq;
@@ -32,7 +33,7 @@ namespace NFeXMLEdit
             decimal ctmp;
             var imposto = elm.Element(xn + "imposto");
             var el = imposto.Element(xn + "ICMS");
-            el = el.Elements().FirstOrDefault();
+            el = el?.Elements().FirstOrDefault();
             vBC = ParseElm(el, "vBC");
             pICMS = ParseElm(el, "pICMS");
             vICMS = ParseElm(el, "vICMS");
@@ -42,7 +43,7 @@ namespace NFeXMLEdit
 
 
             el = imposto.Element(xn + "PIS");
-            el = el.Elements().FirstOrDefault();
+            el = el?.Elements().FirstOrDefault();
             vBC_PIS = ParseElm(el, "vBC");
             pPIS = ParseElm(el, "pPIS");
             vPIS = ParseElm(el, "vPIS");
@@ -53,11 +54,11 @@ namespace NFeXMLEdit
                 el2 = el2.Elements().FirstOrDefault();
                 if (el2 != null)
                 {
-                    if (decimal.TryParse(GetElm(el2, "vBC").Replace('.', ','), out ctmp))
+                    if (decimal.TryParse(GetElm(el2, "vBC"), NumberStyles.Number, CultureInfo.InvariantCulture, out ctmp))
                         vBC_COFINS = ctmp;
-                    if (decimal.TryParse(GetElm(el2, "pCOFINS").Replace('.', ','), out ctmp))
+                    if (decimal.TryParse(GetElm(el2, "pCOFINS"), NumberStyles.Number, CultureInfo.InvariantCulture, out ctmp))
                         pCOFINS = ctmp;
-                    if (decimal.TryParse(GetElm(el2, "vCOFINS").Replace('.', ','), out ctmp))
+                    if (decimal.TryParse(GetElm(el2, "vCOFINS"), NumberStyles.Number, CultureInfo.InvariantCulture, out ctmp))
                         vCOFINS = ctmp;
                 }
             }
@@ -155,7 +156,7 @@ namespace NFeXMLEdit
         private string GetElm(XElement elm, string nome)
         {
             XNamespace xn = "http://www.portalfiscal.inf.br/nfe";
-            var el = elm.Element(xn + nome);
+            var el = elm?.Element(xn + nome);
             if (el == null) return "";
             return el.Value;
         }
@@ -163,7 +164,7 @@ namespace NFeXMLEdit
         private decimal ParseElm(XElement element, string subElement)
         {
             decimal valor = 0;
-            decimal.TryParse(GetElm(element, subElement).Replace('.', ','), out valor);
+            decimal.TryParse(GetElm(element, subElement), NumberStyles.Number, CultureInfo.InvariantCulture, out valor);
             return valor;
         }
 

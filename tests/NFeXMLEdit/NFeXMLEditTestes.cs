@@ -1,5 +1,7 @@
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Windows.Forms;
 using System.Xml.Linq;
 using NFeXMLEdit;
@@ -93,6 +95,26 @@ namespace Testes.NFeXMLEdit
             Assert.Equal("4", Valor(det, "imposto/COFINS/*/vBC"));
             Assert.Equal("5", Valor(det, "imposto/COFINS/*/pCOFINS"));
             Assert.Null(det.Element(xn + "prod").Element(xn + "vBC"));
+        }
+
+        [Fact]
+        public void N1_Det_item_sem_ICMS_em_cultura_com_ponto_decimal()
+        {
+            XElement det = XDocument.Load(Copia()).Descendants(xn + "det").First();
+            det.Element(xn + "imposto").Element(xn + "ICMS").Remove();
+            CultureInfo anterior = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("en-US");
+            try
+            {
+                var d = new Det(det);
+                Assert.Equal(15.00m, d.vProd);
+                Assert.Equal(0m, d.vICMS);
+                Assert.Equal(7.60m, d.pCOFINS);
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = anterior;
+            }
         }
 
         [Fact]
