@@ -56,7 +56,6 @@ namespace WinSCP
         public string Name { get; internal set; }
         public bool IsDirectory { get; internal set; }
         public long Length { get; internal set; }
-        public int Length32 => (int)Length;
     }
 
     public class RemoteDirectoryInfo
