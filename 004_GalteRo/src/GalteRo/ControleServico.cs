@@ -64,12 +64,13 @@ namespace GalteRo
         VersaoInstalada = FileVersionInfo.GetVersionInfo(ServiçoExe).FileVersion;
         // The versions are compared part by part as numbers. Installed newer or equal both return
         // Não, so only an older installed version reaches Sim below.
-        if (new Version(VersaoInstalada).CompareTo(new Version(VersaoEmbutido)) > 0)
+        int comparacao = new Version(VersaoInstalada).CompareTo(new Version(VersaoEmbutido));
+        if (comparacao > 0)
         {
           mensagem = "Versão atual do serviço [" + VersaoEmbutido + "] OK";
           return TipoAtualizavel.Não;
         }
-        else if (new Version(VersaoInstalada).CompareTo(new Version(VersaoEmbutido)) == 0)
+        else if (comparacao == 0)
         {
           mensagem = "Versão atual do serviço [" + VersaoEmbutido + "] já está atualizada";
           return TipoAtualizavel.Não;
