@@ -35,19 +35,19 @@ namespace MitaDor
         {
             if (chave.Contains(","))
             {
-                string[] array = chave.Split(',');
-                for (int i = 0; i < array.Length; i++)
+                string[] bytes = chave.Split(',');
+                for (int i = 0; i < bytes.Length; i++)
                 {
-                    expectedFingerPrint[i] = byte.Parse(array[i]);
+                    expectedFingerPrint[i] = byte.Parse(bytes[i]);
                 }
             }
         }
 
         static SSHUploadL()
         {
-            bool flag = Directory.Exists("B:\\Projetos_C#");
-            host = (flag ? "192.168.25.31" : "backup-server.example");
-            port = (flag ? 2221 : 2221);
+            bool desenvolvimento = Directory.Exists("B:\\Projetos_C#");
+            host = (desenvolvimento ? "192.168.25.31" : "backup-server.example");
+            port = (desenvolvimento ? 2221 : 2221);
             user = "backupuser";
             password = "<PASSWORD>";
             LastMessage = "";
@@ -55,12 +55,12 @@ namespace MitaDor
 
         public static string Keys(byte[] fingerprint)
         {
-            string text = "";
+            string texto = "";
             for (int i = 0; i < fingerprint.Length; i++)
             {
-                text = text + fingerprint[i].ToString("X2") + " ";
+                texto = texto + fingerprint[i].ToString("X2") + " ";
             }
-            return text;
+            return texto;
         }
 
         public static bool Upload(string arquivoOrigem, string pastaUsuario, bool GUI, string chave)
@@ -133,9 +133,9 @@ namespace MitaDor
         public static bool CheckArquivo(string pastausuario, string arquivo, string md5)
         {
             Log.Add("Checando se arquivo existe.");
-            string text = Home + "/" + pastausuario;
+            string pasta = Home + "/" + pastausuario;
             string path = Home + "/" + pastausuario + "/" + arquivo;
-            bool flag = false;
+            bool md5Igual = false;
             SshCommand sshCommand = null;
             using (SshClient client = new SshClient(connectionInfo()))
             {
@@ -144,41 +144,41 @@ namespace MitaDor
                 {
                     client.KeepAliveInterval = new TimeSpan(0, 1, 0);
                     client.Connect();
-                    if (!CheckFolder(text, ""))
+                    if (!CheckFolder(pasta, ""))
                     {
-                        Log.Add("pasta não existe " + text);
+                        Log.Add("pasta não existe " + pasta);
                         if (ExecutaComando(client, out var retorno, "cd /") != 0)
                         {
                             Log.Add("Comando executado:net use V: /d Retorno:" + retorno);
                         }
-                        int num = ExecutaComando(client, out retorno, "cd /");
-                        if (num != 0)
+                        int status = ExecutaComando(client, out retorno, "cd /");
+                        if (status != 0)
                         {
                             return false;
                         }
-                        num = ExecutaComando(client, out retorno, "cd /volume4");
-                        if (num != 0)
+                        status = ExecutaComando(client, out retorno, "cd /volume4");
+                        if (status != 0)
                         {
-                            num = ExecutaComando(client, out retorno, "mkdir v:\\MiviTorUploads");
-                            if (num != 0)
+                            status = ExecutaComando(client, out retorno, "mkdir v:\\MiviTorUploads");
+                            if (status != 0)
                             {
                                 Log.Add("Não foi possivel criar diretório v:\\MiviTorUploads Retorno:" + retorno);
                                 return false;
                             }
                         }
-                        num = ExecutaComando(client, out retorno, "cd /volume4/Backup");
-                        if (num != 0)
+                        status = ExecutaComando(client, out retorno, "cd /volume4/Backup");
+                        if (status != 0)
                         {
-                            num = ExecutaComando(client, out retorno, "mkdir v:\\MiviTorUploads\\" + Aspas(pastausuario));
-                            if (num != 0)
+                            status = ExecutaComando(client, out retorno, "mkdir v:\\MiviTorUploads\\" + Aspas(pastausuario));
+                            if (status != 0)
                             {
                                 Log.Add("Não foi possivel criar diretório v:\\MiviTorUploads\\" + pastausuario + " Retorno:" + retorno);
                             }
                             return false;
                         }
                     }
-                    string text2 = "md5sum " + Aspas(path);
-                    Log.Add("vai executar comando " + text2);
+                    string comandoMD5 = "md5sum " + Aspas(path);
+                    Log.Add("vai executar comando " + comandoMD5);
                     sshCommand = client.CreateCommand("find " + Aspas(path));
                     sshCommand.Execute();
                     if (sshCommand.ExitStatus != 0)
@@ -187,24 +187,24 @@ namespace MitaDor
                         return false;
                     }
                     Log.Add("vai executar comando 2 " + sshCommand.CommandText);
-                    sshCommand = client.CreateCommand(text2);
-                    string text3 = sshCommand.Execute();
+                    sshCommand = client.CreateCommand(comandoMD5);
+                    string saida = sshCommand.Execute();
                     if (sshCommand.ExitStatus == 0)
                     {
                         Log.Add("coamando executado ==0");
                         try
                         {
-                            string value = text3.Split('/')[0].Trim();
-                            flag = md5.Equals(value);
-                            Log.Add($"MD5 dos arquivos iguais {flag}");
+                            string md5Remoto = saida.Split('/')[0].Trim();
+                            md5Igual = md5.Equals(md5Remoto);
+                            Log.Add($"MD5 dos arquivos iguais {md5Igual}");
                         }
                         catch
                         {
-                            Log.Add($"5ERRO: Comando executado {sshCommand}, retorno {text3}");
+                            Log.Add($"5ERRO: Comando executado {sshCommand}, retorno {saida}");
                             return false;
                         }
                     }
-                    return flag;
+                    return md5Igual;
                 }
                 catch (Exception ex)
                 {
@@ -234,7 +234,6 @@ namespace MitaDor
             }
             for (int i = 0; i < FingerPrint.Length; i++)
             {
-                expectedFingerPrint[i].ToString();
                 if (expectedFingerPrint[i] != FingerPrint[i])
                 {
                     return false;
