@@ -25,7 +25,7 @@ namespace GalteRo
     /// </summary>
     private static ServiceController servico = null;
 
-    private static string ServiçoExe1 = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "PriteTo", "MiviTor", "MiviTorSvc.exe");
+    private static string ServiçoExeDestino = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "PriteTo", "MiviTor", "MiviTorSvc.exe");
 
     /// <summary>
     /// Service executable in the app's startup folder, used for the version check and for
@@ -185,7 +185,7 @@ namespace GalteRo
       }
       // xcopy /D copies only files newer than the ones at the target, /E includes subfolders and
       // /Y skips overwrite prompts.
-      cmd += "del /q \"" + ServiçoExe1 + "\"\r\necho Copiando arquivos...\r\nxcopy /D /E /Y \"" + path + "*.exe\" \"" + MiviTor.pathBase + "\" >> \"" + output + "\"\r\nxcopy /D /E /Y \"" + path + "*.dll\" \"" + MiviTor.pathBase + "\" >> \"" + output + "\"\r\n\r\n";
+      cmd += "del /q \"" + ServiçoExeDestino + "\"\r\necho Copiando arquivos...\r\nxcopy /D /E /Y \"" + path + "*.exe\" \"" + MiviTor.pathBase + "\" >> \"" + output + "\"\r\nxcopy /D /E /Y \"" + path + "*.dll\" \"" + MiviTor.pathBase + "\" >> \"" + output + "\"\r\n\r\n";
 
       // Restarts the service only if it was stopped above; a stopped service stays stopped.
       if (pararAntesServico)

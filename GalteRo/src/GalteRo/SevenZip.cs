@@ -72,11 +72,11 @@ namespace GalteRo
 
           // 7zg.exe shows 7-Zip's own progress window and 7z.exe is the console version; both are
           // expected in the base folder, where VerificarBinarios writes them.
-          string fullargs = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, GUI == true ? "7zg.exe" : "7z.exe");
+          string executavel = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, GUI == true ? "7zg.exe" : "7z.exe");
 
-          TLog.Add(fullargs + @" " + args, "EXTRACT");
+          TLog.Add(executavel + @" " + args, "EXTRACT");
 
-          ProcessStartInfo info = new ProcessStartInfo(fullargs, args);
+          ProcessStartInfo info = new ProcessStartInfo(executavel, args);
           info.UseShellExecute = true;
 
           Process process = Process.Start(info);
@@ -179,9 +179,9 @@ namespace GalteRo
           string args = @" a  -bso1 -bse1 -bsp1 -spf -m0=lzma2 ""{0}"" ""-ir@{1}""";
           args = String.Format(args, arquivo, newFile);
 
-          string fullargs = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, GUI == true ? "7zg.exe" : "7z.exe");
+          string executavel = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, GUI == true ? "7zg.exe" : "7z.exe");
 
-          ProcessStartInfo info = new ProcessStartInfo(fullargs, args);
+          ProcessStartInfo info = new ProcessStartInfo(executavel, args);
           // Stream redirection requires UseShellExecute to be false, so it is set up only for the
           // console run.
           info.UseShellExecute = GUI;
@@ -208,7 +208,7 @@ namespace GalteRo
                   sb.AppendLine(process.StandardOutput.ReadLine());
               }
           }
-          TLog.Add(fullargs + @" " + args + "\n" + sb.ToString(), "INFO");
+          TLog.Add(executavel + @" " + args + "\n" + sb.ToString(), "INFO");
           
 
           while (!process.HasExited)
@@ -276,9 +276,9 @@ namespace GalteRo
 
 
           // && stops at the first failure, so the remaining files are not written.
-          return VerificarBinario("7z.exe", GalteRo.Properties.Resources._7z1, reinstalar) &&
-                 VerificarBinario("7zg.exe", GalteRo.Properties.Resources._7zG, reinstalar) &&
-                 VerificarBinario("7z.dll", GalteRo.Properties.Resources._7z, reinstalar);
+          return VerificarBinario("7z.exe", GalteRo.Properties.Resources._7zExe, reinstalar) &&
+                 VerificarBinario("7zg.exe", GalteRo.Properties.Resources._7zgExe, reinstalar) &&
+                 VerificarBinario("7z.dll", GalteRo.Properties.Resources._7zDll, reinstalar);
       }
   }
 }

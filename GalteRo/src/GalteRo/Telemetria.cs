@@ -15,17 +15,17 @@ namespace GalteRo
         {
             //Configura dados do proxy para telemetria
             ProxyData proxy = new ProxyData();
-            WebProxy proxyTela = null;
+            WebProxy webProxy = null;
             proxy.Load();
             if (proxy.Ativo == true)
             {
-                proxyTela = new WebProxy(proxy.Host, proxy.Port);
-                proxyTela.Credentials = new NetworkCredential(proxy.Username, proxy.Password);
+                webProxy = new WebProxy(proxy.Host, proxy.Port);
+                webProxy.Credentials = new NetworkCredential(proxy.Username, proxy.Password);
             }
 
             // Assigned on every call, so an inactive proxy sets this to null rather than keeping
             // one from an earlier call.
-            MensagemHelper.Proxy = proxyTela;
+            MensagemHelper.Proxy = webProxy;
 
             WWindow window = null;
             if (GUI)

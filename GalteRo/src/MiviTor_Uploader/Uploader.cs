@@ -7,7 +7,6 @@ using System.Net.NetworkInformation;
 using System.Windows.Forms;
 using GalteRo;
 using WinSCP;
-using static MiviTor_Uploader.Uploader;
 
 namespace MiviTor_Uploader
 {

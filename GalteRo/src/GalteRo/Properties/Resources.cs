@@ -18,13 +18,13 @@ namespace GalteRo.Properties
         }
 
         /// <summary>7z.exe (console)</summary>
-        internal static byte[] _7z1 => Ler("7z.exe");
+        internal static byte[] _7zExe => Ler("7z.exe");
 
         /// <summary>7zg.exe (com janela)</summary>
-        internal static byte[] _7zG => Ler("7zg.exe");
+        internal static byte[] _7zgExe => Ler("7zg.exe");
 
         /// <summary>7z.dll</summary>
-        internal static byte[] _7z => Ler("7z.dll");
+        internal static byte[] _7zDll => Ler("7z.dll");
 
         /// <summary>Executável do serviço MiviTorSvc</summary>
         internal static byte[] MiviTorSvc => Ler("MiviTorSvc.exe");
