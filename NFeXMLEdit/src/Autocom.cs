@@ -24,9 +24,9 @@ namespace NFeXMLEdit
             get => _base;
             set
             {
-                char di = value.ToString().ToUpper()[0];
-                if (!Directory.Exists(string.Format("{0}:\\AUTOCOM\\BASES", di))) return;
-                _base = di;
+                char drive = value.ToString().ToUpper()[0];
+                if (!Directory.Exists(string.Format("{0}:\\AUTOCOM\\BASES", drive))) return;
+                _base = drive;
             }
         }
 
@@ -67,7 +67,7 @@ namespace NFeXMLEdit
                 if (Directory.Exists(string.Format(@"{0}:\AUTOCOM\BASES", c))) listaBases.Add(c);
             }
 
-            object NDrive;
+            object drive;
             switch (listaBases.Count)
             {
                 case 0:// nenhum drive encontrado
@@ -75,18 +75,18 @@ namespace NFeXMLEdit
                 case 1:
                     // Apenas 1 Drive encontrado
                     Base = listaBases[0];
-                    NDrive = listaBases[0];
+                    drive = listaBases[0];
                     break;
                 default:
                     // 2 ou mais drives achados
                     object[] b = new object[listaBases.Count];
                     for (int i = 0; i < listaBases.Count; i++) b[i] = listaBases[i];
-                    if (ComboBoxDialog.Show(b, "Selecione a base", "Autocom", out NDrive, listaBases[0]) != System.Windows.Forms.DialogResult.OK) return false;
-                    if (!Directory.Exists(string.Format(@"{0}:\AUTOCOM\BASES", NDrive))) return false;
-                    Base = (char)NDrive;
+                    if (ComboBoxDialog.Show(b, "Selecione a base", "Autocom", out drive, listaBases[0]) != System.Windows.Forms.DialogResult.OK) return false;
+                    if (!Directory.Exists(string.Format(@"{0}:\AUTOCOM\BASES", drive))) return false;
+                    Base = (char)drive;
                     break;
             }
-            string[] filiais = Directory.GetDirectories(string.Format(@"{0}:\AUTOCOM\BASES", NDrive), "???", SearchOption.TopDirectoryOnly);
+            string[] filiais = Directory.GetDirectories(string.Format(@"{0}:\AUTOCOM\BASES", drive), "???", SearchOption.TopDirectoryOnly);
             switch (filiais.Length)
             {
                 case 0:
@@ -98,9 +98,8 @@ namespace NFeXMLEdit
                     break;
                 default:
                     // Mais de 1 filial encontrada
-                    object[] q = filiais;
-                    if (ComboBoxDialog.Show(q, "Selecione a filial", "Autocom", out object sft, filiais[0]) != System.Windows.Forms.DialogResult.OK) return false;
-                    Filial = Path.GetFileName(sft.ToString());
+                    if (ComboBoxDialog.Show(filiais, "Selecione a filial", "Autocom", out object filial, filiais[0]) != System.Windows.Forms.DialogResult.OK) return false;
+                    Filial = Path.GetFileName(filial.ToString());
                     break;
             }
             return true;

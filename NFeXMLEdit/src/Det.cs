@@ -30,7 +30,7 @@ namespace NFeXMLEdit
             vOutro = ParseElm(prod, "vOutro");
             vDesc = ParseElm(prod, "vDesc");
 
-            decimal ctmp;
+            decimal valor;
             var imposto = elm.Element(xn + "imposto");
             var el = imposto.Element(xn + "ICMS");
             el = el?.Elements().FirstOrDefault();
@@ -54,12 +54,12 @@ namespace NFeXMLEdit
                 el2 = el2.Elements().FirstOrDefault();
                 if (el2 != null)
                 {
-                    if (decimal.TryParse(GetElm(el2, "vBC"), NumberStyles.Number, CultureInfo.InvariantCulture, out ctmp))
-                        vBC_COFINS = ctmp;
-                    if (decimal.TryParse(GetElm(el2, "pCOFINS"), NumberStyles.Number, CultureInfo.InvariantCulture, out ctmp))
-                        pCOFINS = ctmp;
-                    if (decimal.TryParse(GetElm(el2, "vCOFINS"), NumberStyles.Number, CultureInfo.InvariantCulture, out ctmp))
-                        vCOFINS = ctmp;
+                    if (decimal.TryParse(GetElm(el2, "vBC"), NumberStyles.Number, CultureInfo.InvariantCulture, out valor))
+                        vBC_COFINS = valor;
+                    if (decimal.TryParse(GetElm(el2, "pCOFINS"), NumberStyles.Number, CultureInfo.InvariantCulture, out valor))
+                        pCOFINS = valor;
+                    if (decimal.TryParse(GetElm(el2, "vCOFINS"), NumberStyles.Number, CultureInfo.InvariantCulture, out valor))
+                        vCOFINS = valor;
                 }
             }
             Inicializando = false;
@@ -79,8 +79,7 @@ namespace NFeXMLEdit
         public void UpdateElement()
         {
             if (det == null) return;
-            var el3 = det.Element(xn + "prod");
-            if (el3 == null) return;
+            if (det.Element(xn + "prod") == null) return;
             setElm("pCOFINS", pCOFINS);
             setElm("pICMS", pICMS);
             setElm("pICMSST", pICMSST);
@@ -155,7 +154,6 @@ namespace NFeXMLEdit
 
         private string GetElm(XElement elm, string nome)
         {
-            XNamespace xn = "http://www.portalfiscal.inf.br/nfe";
             var el = elm?.Element(xn + nome);
             if (el == null) return "";
             return el.Value;
