@@ -195,6 +195,19 @@ namespace Testes.GalteRo
             Assert.False(File.Exists(Path.Combine(Application.StartupPath, "MiviTorSvc.exe")));
             Assert.Equal(TipoAtualizavel.Sim, ControleServico.Atualizavel(out string msg));
             Assert.Equal("Serviço não instalado", msg);
+
+            // GalteRo.dll (1.0.0.0) como serviço instalado, mais antigo que o embutido
+            string instalado = Path.Combine(Application.StartupPath, "MiviTorSvc.exe");
+            File.Copy(typeof(ControleServico).Assembly.Location, instalado);
+            try
+            {
+                Assert.Equal(TipoAtualizavel.Sim, ControleServico.Atualizavel(out msg));
+                Assert.Equal("Serviço atualizável em " + instalado + " [1.0.0.0 -> 2.0.0.0]", msg);
+            }
+            finally
+            {
+                File.Delete(instalado);
+            }
         }
     }
 }
