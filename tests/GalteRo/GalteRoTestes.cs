@@ -192,12 +192,12 @@ namespace Testes.GalteRo
         [Fact]
         public void G6_Servico_nao_instalado_e_atualizavel()
         {
-            Assert.False(File.Exists(Path.Combine(Application.StartupPath, "MiviTorSvc.exe")));
+            string instalado = Path.Combine(Application.StartupPath, "MiviTorSvc.exe");
+            Assert.False(File.Exists(instalado));
             Assert.Equal(TipoAtualizavel.Sim, ControleServico.Atualizavel(out string msg));
             Assert.Equal("Serviço não instalado", msg);
 
             // GalteRo.dll (1.0.0.0) como serviço instalado, mais antigo que o embutido
-            string instalado = Path.Combine(Application.StartupPath, "MiviTorSvc.exe");
             File.Copy(typeof(ControleServico).Assembly.Location, instalado);
             try
             {
